@@ -109,8 +109,7 @@ internal sealed partial class SetupForm : Form
         Controls.Add(buttons);
         Refresh2();
 
-        // Run is not in the shown code; deferring to Shown means a /u start acts once the window
-        // is visible.
+        // Deferring to Shown means a /u start acts once the window is visible.
         if (startWithUninstall) Shown += (_, _) => Run(false);
     }
 
@@ -157,6 +156,28 @@ internal sealed partial class SetupForm : Form
         _uninstall.Enabled = installed is not null;
         // Hidden unless an old bundle is present; it keeps its checked state either way.
         _removeOld.Visible = Installer.OldBundles.Any(b => Directory.Exists(Path.Combine(Installer.PluginsFolder, b)));
+    }
+
+    /// <summary>Installs or uninstalls and says the outcome in the log line. Nothing on disk is
+    /// touched while AutoCAD is open; the status and buttons are re-read from disk either way.</summary>
+    private void Run(bool install)
+    {
+        string[] open = Installer.RunningAutoCad();
+        if (open.Length > 0)
+            Log("Close " + string.Join(", ", open) + " first, then try again. Nothing was changed.");
+        else
+            try
+            {
+                if (install)
+                {
+                    Installer.Install(removeOld: _removeOld.Checked, log: Log);
+                    Log("TurnTrace " + _payloadVersion + " is installed. It loads the next time AutoCAD starts.");
+                }
+                else Log(Installer.Uninstall() ? "TurnTrace is uninstalled." : "Nothing was installed for this account.");
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
+                                            or InvalidOperationException or InvalidDataException) { Log(ex.Message); }
+        Refresh2();
     }
 
     /// <summary>
