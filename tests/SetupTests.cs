@@ -173,9 +173,10 @@ public sealed class SetupTests : IDisposable
     public void StatusNamesAnAllUsersCopy()
     {
         // Under Mono the Program Files root is empty, so that machine-wide folder is relative.
-        string cwd = Environment.CurrentDirectory;
-        Directory.CreateDirectory(Path.Combine(_home, "Autodesk", "ApplicationPlugins", Installer.BundleName));
-        Environment.CurrentDirectory = _home;
+        // A folder apart from the per-user one, so only the machine-wide check can find it.
+        string cwd = Environment.CurrentDirectory, machine = Path.Combine(_home, "machine");
+        Directory.CreateDirectory(Path.Combine(machine, "Autodesk", "ApplicationPlugins", Installer.BundleName));
+        Environment.CurrentDirectory = machine;
         try { Assert.Contains("another copy is installed for all users", Field<Label>(Shown(), "_status").Text); }
         finally { Environment.CurrentDirectory = cwd; }
     }
