@@ -47,7 +47,8 @@ internal sealed partial class SetupForm : Form
         var header = new Panel { Dock = DockStyle.Fill, Padding = new Padding(20, 14, 20, 10) };
         var logo = new PictureBox { Dock = DockStyle.Top, Height = 56, SizeMode = PictureBoxSizeMode.Zoom };
         Stream? logoStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png");
-        if (logoStream is not null) using (logoStream) logo.Image = Image.FromStream(logoStream);
+        // Not disposed: an Image needs its source stream open for as long as it lives.
+        if (logoStream is not null) logo.Image = Image.FromStream(logoStream);
         logo.Width = 220;
         var logoBand = new Panel { Dock = DockStyle.Top, Height = 66 };
         // The logo is re-docked to the left inside a fixed-height band, so the image keeps its
