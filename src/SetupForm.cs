@@ -26,7 +26,7 @@ internal sealed partial class SetupForm : Form
         _uninstall = new() { Text = "Uninstall", AutoSize = true, Padding = new Padding(10, 3, 10, 3) };
         _close = new() { Text = "Close", AutoSize = true, Padding = new Padding(10, 3, 10, 3), DialogResult = DialogResult.Cancel };
         // Read once: the payload cannot change while the form is open, unlike the installed
-        // version, which Refresh2 re-reads from disk.
+        // version, which RefreshStatus re-reads from disk.
         _payloadVersion = Installer.PayloadVersion();
 
         Text = "TurnTrace Setup";
@@ -108,7 +108,7 @@ internal sealed partial class SetupForm : Form
 
         Controls.Add(header);
         Controls.Add(buttons);
-        Refresh2();
+        RefreshStatus();
 
         // Deferring to Shown means a /u start acts once the window is visible.
         if (startWithUninstall) Shown += (_, _) => Run(false);
@@ -118,7 +118,7 @@ internal sealed partial class SetupForm : Form
     /// Called from the constructor so the form opens with the version message and button states
     /// already set.
     /// </summary>
-    private void Refresh2()
+    private void RefreshStatus()
     {
         string? installed = Installer.InstalledVersion();
         // "?" is never shown: the branch below handles the missing payload first.
@@ -178,7 +178,7 @@ internal sealed partial class SetupForm : Form
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                             or InvalidOperationException or InvalidDataException) { Log(ex.Message); }
-        Refresh2();
+        RefreshStatus();
     }
 
     /// <summary>
