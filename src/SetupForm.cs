@@ -44,7 +44,7 @@ internal sealed partial class SetupForm : Form
         // failing.
         if (icon is not null) using (icon) Icon = new Icon(icon);
 
-        var header = new Panel { Dock = DockStyle.Fill, Padding = new Padding(20, 14, 20, 10) };
+        var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(20, 14, 20, 10) };
         var logo = new PictureBox { Dock = DockStyle.Top, Height = 56, SizeMode = PictureBoxSizeMode.Zoom };
         Stream? logoStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png");
         // Not disposed: an Image needs its source stream open for as long as it lives.
@@ -52,7 +52,7 @@ internal sealed partial class SetupForm : Form
         logo.Width = 220;
         var logoBand = new Panel { Dock = DockStyle.Top, Height = 66 };
         // The logo is re-docked to the left inside a fixed-height band, so the image keeps its
-        // 220-pixel width instead of stretching across the header.
+        // 220-pixel width instead of stretching across the body.
         logo.Dock = DockStyle.Left;
         logoBand.Controls.Add(logo);
 
@@ -99,14 +99,14 @@ internal sealed partial class SetupForm : Form
 
         // Top-docked controls added later sit higher, so this reverse order shows logo, subtitle,
         // status, checkbox, log from top to bottom.
-        header.Controls.Add(byline);
-        header.Controls.Add(_log);
-        header.Controls.Add(_removeOld);
-        header.Controls.Add(_status);
-        header.Controls.Add(sub);
-        header.Controls.Add(logoBand);
+        body.Controls.Add(byline);
+        body.Controls.Add(_log);
+        body.Controls.Add(_removeOld);
+        body.Controls.Add(_status);
+        body.Controls.Add(sub);
+        body.Controls.Add(logoBand);
 
-        Controls.Add(header);
+        Controls.Add(body);
         Controls.Add(buttons);
         RefreshStatus();
 
