@@ -178,6 +178,11 @@ internal static class Installer
         }
     }
 
+    /// <summary>The failures of Install and Uninstall that setup reports (exit code 1, or the log
+    /// line) instead of crashing on.</summary>
+    public static bool IsSetupError(Exception ex) =>
+        ex is IOException or UnauthorizedAccessException or InvalidOperationException or InvalidDataException;
+
     /// <summary>Deletes the bundle. Returns false when there was nothing this account installed.</summary>
     public static bool Uninstall()
     {

@@ -37,8 +37,7 @@ internal static class Program
                 if (uninstall) Installer.Uninstall(); else Installer.Install(removeOld: true, log: _ => { });
                 return 0;
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
-                                            or InvalidOperationException or InvalidDataException) { return 1; }
+            catch (Exception ex) when (Installer.IsSetupError(ex)) { return 1; }
         }
 
         // The window opens only when the quiet switch is absent; its exit code is always 0

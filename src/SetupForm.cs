@@ -176,8 +176,7 @@ internal sealed partial class SetupForm : Form
                 }
                 else Log(Installer.Uninstall() ? "TurnTrace is uninstalled." : "Nothing was installed for this account.");
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
-                                            or InvalidOperationException or InvalidDataException) { Log(ex.Message); }
+            catch (Exception ex) when (Installer.IsSetupError(ex)) { Log(ex.Message); }
         RefreshStatus();
     }
 
